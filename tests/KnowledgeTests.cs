@@ -79,7 +79,7 @@ namespace Knowledge.Tests
         public void MissingKnowledgeBaseIsLogged()
         {
             string db = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "knowledge.xml");
-            long logged = File.Exists(log) ? new FileInfo(log).Length : 0;
+            int logged = File.Exists(log) ? File.ReadAllText(log).Length : 0;
             File.Move(db, db + ".away");
             try
             {
@@ -89,7 +89,7 @@ namespace Knowledge.Tests
             {
                 File.Move(db + ".away", db);
             }
-            Assert.Contains("FileNotFoundException", File.ReadAllText(log).Substring((int)logged));
+            Assert.Contains("FileNotFoundException", File.ReadAllText(log).Substring(logged));
         }
     }
 }
