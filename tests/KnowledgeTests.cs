@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using System.Text.RegularExpressions;
 using KnowledgeWin.Lib;
@@ -15,6 +16,21 @@ namespace Knowledge.Tests
         private static string page(string name)
         {
             return File.ReadAllText(Path.Combine(temp, name));
+        }
+        // Runs act with the shipped knowledge.xml moved to <db>.away, then puts it back.
+        private static void withoutDb(Action<string> act)
+        {
+            string db = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "knowledge.xml");
+            File.Move(db, db + ".away");
+            try
+            {
+                act(db);
+            }
+            finally
+            {
+                File.Delete(db);
+                File.Move(db + ".away", db);
+            }
         }
 
         [Fact]
@@ -64,6 +80,15 @@ namespace Knowledge.Tests
             Assert.Contains("<div class=\"tree0\">Getting Started</div><div class=\"tree1\">&gt; Installation</div><div class=\"tree2\">&gt; System Requirements</div>", html);
             Assert.Contains("64 MB of memory", html);
             Assert.True(File.Exists(Path.Combine(temp, "req.png")));
+
+            withoutDb(db =>
+            {
+                DataSet ds = new DataSet();
+                ds.ReadXml(db + ".away");
+                ds.Tables.Remove("image");
+                ds.WriteXml(db, XmlWriteMode.WriteSchema);
+                Assert.Contains("64 MB of memory", File.ReadAllText(new CreateContent().ViewPage(3)));
+            });
         }
 
         [Fact]
@@ -78,17 +103,8 @@ namespace Knowledge.Tests
         [Fact]
         public void MissingKnowledgeBaseIsLogged()
         {
-            string db = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "knowledge.xml");
             int logged = File.Exists(log) ? File.ReadAllText(log).Length : 0;
-            File.Move(db, db + ".away");
-            try
-            {
-                new CreateContent();
-            }
-            finally
-            {
-                File.Move(db + ".away", db);
-            }
+            withoutDb(db => new CreateContent());
             Assert.Contains("FileNotFoundException", File.ReadAllText(log).Substring(logged));
         }
     }

@@ -29,7 +29,7 @@ namespace KnowledgeWin.Lib
                 DataSet ds = new DataSet();
                 ds.ReadXml(dbPath);
                 table = ds.Tables[tableName];
-                return true;
+                return table != null;
             }
             catch (Exception ex)
             {
