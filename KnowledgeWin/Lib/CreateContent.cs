@@ -50,9 +50,9 @@ namespace KnowledgeWin.Lib
         private const string cssNAVISEL = "navisel";
         private const string cssCLEAR = "clear";
 
-        private static string[] ___main = { "T__main.htm", "Search Result" };
+        private static string[] mainPage = { "T__main.htm", "Search Result" };
         private static readonly string tempPath = Path.Combine(Path.GetTempPath(), "knowledge");
-        private static readonly string resultPath = Path.GetFullPath(Path.Combine(tempPath, ___main[0]));
+        private static readonly string resultPath = Path.GetFullPath(Path.Combine(tempPath, mainPage[0]));
         private static readonly string Form = "<!DOCTYPE html PUBLIC \"-//W3C//DTD XHTML 1.0 Transitional//EN\" \"http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd\"><html xmlns=\"http://www.w3.org/1999/xhtml\"><head><title></title><link href=\"" + Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "css.css") + @""" rel=""stylesheet"" type=""text/css"" /></head><body>";
 
         private static string[] keywordList;
@@ -129,7 +129,7 @@ namespace KnowledgeWin.Lib
         public string ViewPage(int cid)
         {
             ClearTempDir();
-            WriteContentNimg(cid, ___main[0]);
+            WriteContentNimg(cid, mainPage[0]);
             return resultPath;
         }
 
@@ -218,7 +218,7 @@ namespace KnowledgeWin.Lib
             htmlCat.Append(DIV(cssNAVI));
             htmlCat.Append(Ul);
             htmlCat.Append(LI(cssNAVI));
-            htmlCat.Append(LINK(___main[0], ___main[1], trimStr(___main[1]), cssNAVI));
+            htmlCat.Append(LINK(mainPage[0], mainPage[1], trimStr(mainPage[1]), cssNAVI));
             htmlCat.Append(LiX);
             foreach (int navicid in rootList)
             {
@@ -276,7 +276,7 @@ namespace KnowledgeWin.Lib
             htmlMain.Append(DIV(cssNAVI));
             htmlMain.Append(Ul);
             htmlMain.Append(LI(cssNAVISEL));
-            htmlMain.Append(LINK(___main[0], ___main[1], trimStr(___main[1]), cssNAVISEL));
+            htmlMain.Append(LINK(mainPage[0], mainPage[1], trimStr(mainPage[1]), cssNAVISEL));
             htmlMain.Append(LiX);
             foreach (int rootID in rootList)
             {
@@ -322,7 +322,7 @@ namespace KnowledgeWin.Lib
             htmlMain.Append(copyright);
             htmlMain.Append(DivX);
             htmlMain.Append(HtmlX);
-            WriteHtml(___main[0], htmlMain.ToString());
+            WriteHtml(mainPage[0], htmlMain.ToString());
             mreHtml[0].Set();
         }
 
@@ -357,7 +357,7 @@ namespace KnowledgeWin.Lib
             htmlMain.Append(copyright);
             htmlMain.Append(DivX);
             htmlMain.Append(HtmlX);
-            WriteHtml(___main[0], htmlMain.ToString());
+            WriteHtml(mainPage[0], htmlMain.ToString());
         }
         private void WriteContentNimg(int cid, string fname)
         {
