@@ -197,15 +197,15 @@ namespace KnowledgeWin.Lib
         private int GetRootcID(int cid)
         {
             DataRow[] resultrow = null;
-            int dummycid = cid;
-            int dummypid;
+            int nextCid = cid;
+            int pid;
 
             do
             {
-                resultrow = tblCode.Select(string.Format("{0}={1}", "cid", dummycid));
-                dummypid = (int)resultrow[0]["pid"];
-                dummycid = dummypid;
-            } while (dummypid != 0);
+                resultrow = tblCode.Select(string.Format("{0}={1}", "cid", nextCid));
+                pid = (int)resultrow[0]["pid"];
+                nextCid = pid;
+            } while (pid != 0);
             return (int)resultrow[0]["cid"];
         }
 
@@ -330,16 +330,16 @@ namespace KnowledgeWin.Lib
         {
             DataRow[] resultrow = null;
             string result = string.Empty;
-            int dummycid = cid;
-            int dummypid;
+            int nextCid = cid;
+            int pid;
 
             do
             {
-                resultrow = tblCode.Select(string.Format("{0}={1}", "cid", dummycid));
+                resultrow = tblCode.Select(string.Format("{0}={1}", "cid", nextCid));
                 result = resultrow[0]["lvcode"] + result;
-                dummypid = (int)resultrow[0]["pid"];
-                dummycid = dummypid;
-            } while (dummypid != 0);
+                pid = (int)resultrow[0]["pid"];
+                nextCid = pid;
+            } while (pid != 0);
             return result;
         }
         private void makeEmptyPage()
