@@ -156,7 +156,6 @@ namespace KnowledgeWin.Lib
             int rootCid;
             int count;
             string conContent;
-            string[] temp;
 
             foreach (DataRow tblrow in tListresult)
             {
@@ -172,12 +171,11 @@ namespace KnowledgeWin.Lib
                     if (++count >= 3) break;
                 }
 
-                temp = contentMatch.ToArray();
-                if (temp.Length > 0)
+                if (contentMatch.Count > 0)
                 {
                     rootCid = GetRootcID(conCid);
                     if (!rootList.Contains(rootCid)) rootList.Add(rootCid);
-                    tblResult.Rows.Add(rootCid, conCid, string.Join(" ... ", temp));
+                    tblResult.Rows.Add(rootCid, conCid, string.Join(" ... ", contentMatch));
                 }
             }
             tblResult.AcceptChanges();
